@@ -1,0 +1,7 @@
+internal static class MonitorPaths
+{
+    /// <summary>
+    /// Data root path; null until something assigns it.
+    /// </summary>
+    internal static string DataRoot;
+}
