@@ -55,7 +55,7 @@ internal static class NativeProgram {
                 // A second launch only forwards a request to the running window over the pipe and
                 // exits; "--background" selects "show-background" instead of "show".
                 if (!created) { Command(Array.IndexOf(args, "--background") >= 0 ? "show-background" : "show"); return; }
-                try { SetProcessDPIAware(); Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new MonitorWindow(Array.IndexOf(args, "--background") >= 0, Array.IndexOf(args, "--start-hidden") >= 0)); }
+                try { SetProcessDPIAware(); Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new MonitorWindow(Array.IndexOf(args, "--background") >= 0, Array.IndexOf(args, "--start-hidden") >= 0, Array.IndexOf(args, "--qa") >= 0)); }
                 finally { mutex.ReleaseMutex(); }
             }
         } catch (Exception ex) { if (args.Length == 2 && args[0] == "--command") { WriteCommand(Encode(new { error = ex.Message }), true); Environment.ExitCode = 1; } else MessageBox.Show(Locale.T("Não foi possível abrir a janela do monitor.") + "\n" + ex.Message, "ThermoSafeguard", MessageBoxButtons.OK, MessageBoxIcon.Error); }
