@@ -1,32 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using System.Web.Script.Serialization;
 using Xunit;
 
 /// <summary>
-/// The worker's own copy of the slot publisher and its health, through the kernel32 stand-in.
+/// The worker's own copy of the slot publisher and its health.
 /// </summary>
-public class ReaderSlotTests : IDisposable
+public class ReaderSlotTests : ReaderSlotFolder
 {
-    private readonly string folder = Path.Combine(Path.GetTempPath(), "gpu-slot-" + Guid.NewGuid().ToString("N"));
-
-    public ReaderSlotTests() { Directory.CreateDirectory(folder); }
-
-    public void Dispose() { Directory.Delete(folder, true); }
-
-    [Fact]
-    public void WriteCreatesThenReplacesTheSlot()
-    {
-        string slot = Path.Combine(folder, "gpu-sensor.json");
-        ReaderSlotPublisher.Write(slot, Encoding.UTF8.GetBytes("first"));
-        Assert.Equal("first", File.ReadAllText(slot));
-        ReaderSlotPublisher.Write(slot, Encoding.UTF8.GetBytes("second"));
-        Assert.Equal("second", File.ReadAllText(slot));
-        Assert.Equal(new[] { slot }, Directory.GetFiles(folder));
-    }
-
     [Fact]
     public void LinkedSlotIsRefused()
     {
@@ -53,20 +34,14 @@ public class ReaderSlotTests : IDisposable
         var health = new ReaderPublicationHealth();
         health.Failed(new ReaderSlotIOException(32, "busy"), 1.0);
         health.Failed(new ReaderSlotIOException(5, new string('e', 300)), 2.0);
-        var failing = Snapshot(health);
+        var failing = Published(health.Snapshot());
         Assert.Equal(2, failing["failures"]);
         Assert.Equal(2, failing["consecutive_failures"]);
         Assert.Equal(5, failing["last_error_code"]);
         Assert.Equal(new string('e', 240), failing["last_error"]);
         health.Succeeded(2.5, 3.0);
-        var recovered = Snapshot(health);
+        var recovered = Published(health.Snapshot());
         Assert.Equal(2, recovered["failures"]);
         Assert.Equal(0, recovered["consecutive_failures"]);
-    }
-
-    private static Dictionary<string, object> Snapshot(ReaderPublicationHealth health)
-    {
-        var json = new JavaScriptSerializer();
-        return json.Deserialize<Dictionary<string, object>>(json.Serialize(health.Snapshot()));
     }
 }
