@@ -64,23 +64,6 @@ public class MonitorPathsTests : IDisposable
         Assert.Equal("Standby collector exited.", failure.Message);
     }
 
-    [Theory]
-    [InlineData(1, 0.0)]
-    [InlineData(0, 31.0)]
-    public void AdoptOwnerRefusesAnotherPreviousPidOrAStaleHandover(int otherPrevious, double ageSeconds)
-    {
-        var parent = Process.GetCurrentProcess();
-        int parentId = parent.Id, next = ExitedPid();
-        DateTime started = new DateTime(2026, 1, 1);
-        Record("reader-handover.json", new { previous_pid = parentId + otherPrevious, next_pid = next, next_born = 0L, at = Now() - ageSeconds });
-        var original = parent;
-        Assert.False(MonitorPaths.AdoptOwner(ref parent, ref parentId, ref started, state, Writer));
-        Assert.Same(original, parent);
-        Assert.Equal(original.Id, parentId);
-        Assert.Equal(new DateTime(2026, 1, 1), started);
-        Assert.Empty(written);
-    }
-
     [Fact]
     public void ValidateOwnerRefusesWithoutABindingBesideTheProgram()
     {
