@@ -329,9 +329,10 @@ internal class GpuEvidenceReader
                             }
                         }
 
+                        // Valid for three 2 s passes, so a slow pass does not leave it expired.
                         var evidence = new
                         {
-                            available = exported.Count > 0, valid_until = Epoch(),
+                            available = exported.Count > 0, valid_until = Epoch() + 6.0,
                             source = "LibreHardwareMonitor0.9.6 / isolated ordinary GPU evidence worker",
                             sensors = exported, max_over_c_observed = over,
                             sensors_seen = seen, sensors_exported = exported.Count, max_sensors = 256,
@@ -389,9 +390,8 @@ internal class GpuEvidenceReader
         }
         finally
         {
-            // Close is wrapped so cleanup continues even if a control mode is found set at
-            // shutdown.
-            if (c != null) { try { CheckReadOnly(c); c.Close(); } catch { } }
+            // Close runs even if a control mode is found set at shutdown, and cleanup continues.
+            if (c != null) { try { try { CheckReadOnly(c); } finally { c.Close(); } } catch { } }
             if (owned) single.ReleaseMutex();
             if (single != null) single.Dispose();
             if (owner != null) owner.Dispose();

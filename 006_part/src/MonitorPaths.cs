@@ -91,12 +91,12 @@ internal static class MonitorPaths {
             // process after the handover was written.
             long born=candidateStarted.ToUniversalTime().ToFileTimeUtc();
             if(born!=Convert.ToInt64(h["next_born"])){candidate.Dispose();return false;}
-            // The old parent is disposed only after the candidate has passed every check, so a
-            // failed adoption leaves the current owner intact.
-            parent.Dispose();parent=candidate;parentId=next;started=candidate.StartTime;
+            // The owner file is written and the old parent disposed only after the candidate has
+            // passed every check, so a failed adoption leaves the current owner intact.
             atomic(Path.Combine(state,"reader-owner.json"),new{
-                pid=Process.GetCurrentProcess().Id,parent_pid=parentId,parent_born=started.ToUniversalTime().ToFileTimeUtc(),
-                sensor_open=true,at=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0});return true;
+                pid=Process.GetCurrentProcess().Id,parent_pid=next,parent_born=born,
+                sensor_open=true,at=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()/1000.0});
+            parent.Dispose();parent=candidate;parentId=next;started=candidate.StartTime;return true;
         }}catch{}
         return false;
     }

@@ -58,6 +58,8 @@ public class PresentationLocaleTests : IDisposable
     [Theory]
     [InlineData("{\"languages\":[\"pt-BR\",\"en-US\"],\"messages\":[[\"Fechar\",\"Shut\"],[\"Abrir {0}\",\"Open {1}\"]]}")]
     [InlineData("{\"languages\":[\"en-US\",\"pt-BR\"],\"messages\":[[\"Fechar\",\"Shut\"]]}")]
+    [InlineData("{\"languages\":[\"pt-BR\",\"en-US\"],\"messages\":[[\"Fechar\",\"Shut\"]],\"aliases\":null}")]
+    [InlineData("{\"languages\":[\"pt-BR\",\"en-US\"],\"messages\":[[\"Fechar\",\"Shut\"]],\"locale_metadata\":null}")]
     public void RefusedCatalogKeepsThePreviousOne(string refused)
     {
         Catalog(Valid, 0);
