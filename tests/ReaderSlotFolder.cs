@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 using Xunit;
 
 /// <summary>
-/// The slot publisher stands in 001_part and again in 003_part; this file is compiled into the
+/// The slot publisher stands in src/ReaderSupport and again in src/GpuReader; this file is compiled into the
 /// tests of each copy, which runs through the kernel32 stand-in.
 /// </summary>
 public abstract class ReaderSlotFolder : IDisposable
