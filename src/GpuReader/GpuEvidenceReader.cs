@@ -42,10 +42,9 @@ internal class GpuEvidenceReader
     /// Only the GPU group is enabled; the loop later throws if any other hardware type still
     /// appears.
     /// </summary>
-    private static LibreHardwareMonitor.Hardware.Computer NewComputer()
+    private static Computer NewComputer()
     {
-        var settings = new ReadOnlyGpuSettings();
-        var c = new LibreHardwareMonitor.Hardware.Computer(settings);
+        var c = new Computer(new ReadOnlyGpuSettings());
         c.IsGpuEnabled = true;
         c.IsCpuEnabled = false;
         c.IsMotherboardEnabled = false;
@@ -65,7 +64,7 @@ internal class GpuEvidenceReader
             foreach (var d in Flatten(c)) yield return d;
     }
 
-    private static void CheckReadOnly(LibreHardwareMonitor.Hardware.Computer c)
+    private static void CheckReadOnly(Computer c)
     {
         // Sensors on nested sub-hardware are checked too, not just top-level devices.
         foreach (var h in c.Hardware.SelectMany(Flatten))
@@ -114,7 +113,7 @@ internal class GpuEvidenceReader
         // No proxy, so the loopback lifecycle call goes straight to the local dashboard.
         request.Proxy = null;
         using (var response = request.GetResponse())
-        using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
+        using (var reader = new StreamReader(response.GetResponseStream()))
             return Json.Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
     }
 
@@ -193,7 +192,7 @@ internal class GpuEvidenceReader
             var probe = NewComputer();
             Console.WriteLine(Json.Serialize(new
             {
-                read_only = tuneDenied && probeSettings.GetValue("/gpu/control/mode", "2") == 0.ToString() &&
+                read_only = tuneDenied && probeSettings.GetValue("/gpu/control/mode", "2") == "0" &&
                     !probe.IsCpuEnabled && !probe.IsMotherboardEnabled
                     ? probe.IsGpuEnabled : false,
                 writes = false,
@@ -211,7 +210,7 @@ internal class GpuEvidenceReader
         if (args.Length != 6) return 2;
 
         Process owner = null;
-        LibreHardwareMonitor.Hardware.Computer c = null;
+        Computer c = null;
         Mutex single = null;
         bool owned = false;
         string state = null;
@@ -228,8 +227,7 @@ internal class GpuEvidenceReader
                 runId = Guid.Parse(args[5]).ToString();
                 state = Path.Combine(args[4], "state");
                 NoLinks(state);
-                var mutexName = "Local\\MonitorPCGpuEvidence_" + WindowsIdentity.GetCurrent().User.Value;
-                single = new Mutex(false, mutexName);
+                single = new Mutex(false, "Local\\MonitorPCGpuEvidence_" + WindowsIdentity.GetCurrent().User.Value);
                 // An abandoned mutex means a previous holder died; ownership passes to this
                 // process.
                 try { owned = single.WaitOne(0); }
@@ -275,7 +273,7 @@ internal class GpuEvidenceReader
                     int seen = 0;
                     int missing = 0;
                     int unknownUnit = 0;
-                        double? over = null;
+                        double? maxTemperature = null;
                         foreach (var hardware in c.Hardware.SelectMany(Flatten))
                         {
                             if (!hardware.HardwareType.ToString().StartsWith("Gpu", StringComparison.Ordinal))
@@ -310,7 +308,7 @@ internal class GpuEvidenceReader
                                 // temperature.
                                 if (available && sensor.SensorType.ToString() == "Temperature" && value.Value > 0 && value.Value <= 150 &&
                                     sensor.Name.IndexOf("distance", StringComparison.OrdinalIgnoreCase) < 0)
-                                    over = over.HasValue ? Math.Max(over.Value, value.Value) : value;
+                                    maxTemperature = maxTemperature.HasValue ? Math.Max(maxTemperature.Value, value.Value) : value;
                                 // Export stops at 256 entries, but seen, missing and unknown-unit
                                 // counts still cover every sensor.
                                 if (exported.Count < 256)
@@ -334,7 +332,7 @@ internal class GpuEvidenceReader
                         {
                             available = exported.Count > 0, valid_until = Epoch() + 6.0,
                             source = "LibreHardwareMonitor0.9.6 / isolated ordinary GPU evidence worker",
-                            sensors = exported, max_over_c_observed = over,
+                            sensors = exported, max_over_c_observed = maxTemperature,
                             sensors_seen = seen, sensors_exported = exported.Count, max_sensors = 256,
                             truncated = seen > 256, fields_missing = missing, fields_unknown_unit = unknownUnit,
                             errors = erroredHardware

@@ -13,7 +13,7 @@ internal sealed class ReadOnlyGpuSettings : ISettings
     public string GetValue(string name, string value)
     {
         if (name.EndsWith("/control/mode", StringComparison.Ordinal))
-            return 0.ToString();
+            return "0";
         return value;
     }
 
