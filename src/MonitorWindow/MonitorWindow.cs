@@ -99,7 +99,7 @@ internal sealed class MonitorWindow : Form {
     // form is shown.
     IntPtr windowHandle = Handle;
     BeginInvoke(new Action(async () => { await InitializeView(); }));
-    Task.Run(new Action(Listen));
+    Task.Run(Listen);
   }
 
   private static Icon MakeIcon() {
@@ -118,7 +118,7 @@ internal sealed class MonitorWindow : Form {
 
   private async Task InitializeView() {
     try {
-      string ping = await Task.Run(new Func<string>(() => NativeProgram.Request("/api/lifecycle", null)));
+      string ping = await Task.Run(() => NativeProgram.Request("/api/lifecycle", null));
       Dictionary<string, object> payload = NativeProgram.Decode(ping);
       // The lifecycle reply must come from the expected application and window protocol 1. Any
       // other reply is refused before the view is created, so an incompatible collector never gets
@@ -134,7 +134,7 @@ internal sealed class MonitorWindow : Form {
       // can throw for an inaccessible process; the catch below shows that as a load failure.
       if (!backend.MainModule.FileName.EndsWith("\\pythonw.exe", StringComparison.OrdinalIgnoreCase) && !backend.MainModule.FileName.EndsWith("\\python.exe", StringComparison.OrdinalIgnoreCase)) { throw new InvalidOperationException(NativeProgram.Locale.T("Processo coletor não confirmado.")); }
       // Watches for the collector's exit on a pool thread; see OnBackendExit.
-      Task.Run(new Action(OnBackendExit));
+      Task.Run(OnBackendExit);
       // The profile is kept under the data root so cookies and cache survive restarts; the disk
       // cache is capped at 33554432 bytes (32 MiB).
       CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(MonitorPaths.DataRoot, "state", "webview-profile"), new CoreWebView2EnvironmentOptions("--disk-cache-size=33554432"));
@@ -151,7 +151,7 @@ internal sealed class MonitorWindow : Form {
       view.CoreWebView2.NavigationCompleted += async delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) {
         webReady = true; SendVisibility(); await ConfigureViewport();
       };
-      view.CoreWebView2.Navigate("http://127.0.0.1:8767/");
+      view.CoreWebView2.Navigate(NativeProgram.Api + "/");
     } catch (Exception ex) {
       lastError = ex.Message; SetFeedback("Não foi possível carregar o painel", ex.Message);
       trayState = "confira a janela"; ApplyLanguage();
@@ -279,7 +279,7 @@ internal sealed class MonitorWindow : Form {
       if (backend.HasExited) { allowExit = true; Close(); return; }
       // A changed start time means the pid now belongs to another process, so no stop is sent.
       if (backend.StartTime.ToUniversalTime().Ticks != ownerStart) { throw new InvalidOperationException(NativeProgram.Locale.T("A identidade do coletor mudou.")); }
-      string context = await Task.Run(new Func<string>(() => NativeProgram.Request("/api/lifecycle", null)));
+      string context = await Task.Run(() => NativeProgram.Request("/api/lifecycle", null));
       Dictionary<string, object> payload = NativeProgram.Decode(context);
       // The lifecycle is checked again right before stopping, so a collector run started by
       // another launch is never stopped by this window.
@@ -288,13 +288,13 @@ internal sealed class MonitorWindow : Form {
       // A reader that has already exited makes GetProcessById throw ArgumentException; that case
       // is skipped.
       if (readerPid > 0) { try { reader = Process.GetProcessById(readerPid); } catch (ArgumentException) { } }
-      await Task.Run(new Func<string>(() => NativeProgram.Request("/api/stop", new { pid = ownerPid, execution_id = executionId })));
+      await Task.Run(() => NativeProgram.Request("/api/stop", new { pid = ownerPid, execution_id = executionId }));
       // Waits up to 20 seconds for the collector to exit, then up to 6 seconds for the reader, on
       // pool threads so the UI stays responsive.
-      bool exited = await Task.Run(new Func<bool>(() => backend.WaitForExit(20000)));
+      bool exited = await Task.Run(() => backend.WaitForExit(20000));
       if (!exited) { throw new TimeoutException(NativeProgram.Locale.T("O coletor ainda está salvando o estado. Tente Fechar novamente.")); }
       if (reader != null) {
-        bool readerExited = await Task.Run(new Func<bool>(() => reader.WaitForExit(6000)));
+        bool readerExited = await Task.Run(() => reader.WaitForExit(6000));
         if (!readerExited) { throw new TimeoutException(NativeProgram.Locale.T("O leitor ainda está encerrando. Aguarde e tente Fechar novamente.")); }
       }
       allowExit = true; Close();
@@ -357,12 +357,12 @@ internal sealed class MonitorWindow : Form {
       using (FileStream output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read)) { await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, output); }
       preview = path;
       if (cooler) {
-        string basePath = Path.Combine(MonitorPaths.DataRoot, "evidence", "cooler-boost", "cooler-panel.png");
+        string coolerPath = Path.Combine(MonitorPaths.DataRoot, "evidence", "cooler-boost", "cooler-panel.png");
         // The cooler capture is copied to its own folder, and preview points there.
-        File.Copy(path, basePath, true);
+        File.Copy(path, coolerPath, true);
         string state = await view.CoreWebView2.ExecuteScriptAsync("(()=>({summary:document.getElementById('cooler-summary').textContent,toggle:document.getElementById('cooler-toggle').textContent,disabled:document.getElementById('cooler-toggle').disabled,pressed:document.getElementById('cooler-toggle').getAttribute('aria-pressed'),headers:Array.from(document.querySelectorAll('.process-table thead th')).map(e=>e.textContent),body_width:document.body.scrollWidth,viewport_width:innerWidth,fan:latest.resources.cooler_boost}))()");
-        File.WriteAllText(Path.ChangeExtension(basePath, "json"), state, new UTF8Encoding(false));
-        preview = basePath;
+        File.WriteAllText(Path.ChangeExtension(coolerPath, "json"), state, new UTF8Encoding(false));
+        preview = coolerPath;
       }
     } catch (Exception ex) { lastError = "Captura: " + ex.Message; }
     // Runs even after a failure, so polling is resumed after the fixture stopped it.
@@ -532,9 +532,9 @@ internal sealed class MonitorWindow : Form {
       // Scale is measured in the Normal state so the target sizes are in CSS pixels.
       WindowState = FormWindowState.Normal;
       double cssWidth = Convert.ToDouble(await view.CoreWebView2.ExecuteScriptAsync("innerWidth"));
-      double viewportScale = view.Width / Math.Max(1.0, cssWidth);
+      double scale = view.Width / Math.Max(1.0, cssWidth);
       foreach (Size size in new[] { new Size(1120, 640), new Size(900, 625), new Size(1440, 640) }) {
-        ClientSize = new Size((int)Math.Ceiling(size.Width * viewportScale), (int)Math.Ceiling(size.Height * viewportScale));
+        ClientSize = new Size((int)Math.Ceiling(size.Width * scale), (int)Math.Ceiling(size.Height * scale));
         foreach (string tab in new[] { "overview", "processes", "sensors", "records", "diagnosis" }) {
           await view.CoreWebView2.ExecuteScriptAsync("DisplayLayout.select('" + tab + "');refresh()");
           // Waits 950 ms after each tab switch for refresh and layout.

@@ -155,9 +155,9 @@ internal sealed class PresentationLocale
       // Every translation must use the same set of {n} placeholders as the source, duplicates
       // included. Rows whose source contains "{" are checked but are never added to the lookup.
       foreach (object item in (System.Collections.IEnumerable)rows) { var values = Strings(item); if (values.Count != locales.Count) return false; string signature = Placeholders(values[0]); foreach (string value in values) if (value.Length > 16000 || Placeholders(value) != signature) return false; if (!values[0].Contains("{")) loaded[values[0]] = values.ToArray(); }
-      var newAliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); object aliasValue;
-      if (catalog.TryGetValue("aliases", out aliasValue)) { if (aliasValue == null) return false; foreach (KeyValuePair<string,object> item in (Dictionary<string,object>)aliasValue) { if (!Tag.IsMatch(item.Key) || !set.Contains((item.Value as string)??"")) return false; newAliases[item.Key] = (string)item.Value; } }
-      var newRtl = new HashSet<string>(StringComparer.OrdinalIgnoreCase); if (catalog.TryGetValue("locale_metadata", out aliasValue)) { if (aliasValue == null) return false; foreach (KeyValuePair<string,object> item in (Dictionary<string,object>)aliasValue) { var row = item.Value as Dictionary<string,object>; if (row == null || !set.Contains(item.Key)) return false; object direction; if (row.TryGetValue("direction", out direction) && Convert.ToString(direction) == "rtl") newRtl.Add(item.Key); } }
+      var newAliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); object section;
+      if (catalog.TryGetValue("aliases", out section)) { if (section == null) return false; foreach (KeyValuePair<string,object> item in (Dictionary<string,object>)section) { if (!Tag.IsMatch(item.Key) || !set.Contains((item.Value as string)??"")) return false; newAliases[item.Key] = (string)item.Value; } }
+      var newRtl = new HashSet<string>(StringComparer.OrdinalIgnoreCase); if (catalog.TryGetValue("locale_metadata", out section)) { if (section == null) return false; foreach (KeyValuePair<string,object> item in (Dictionary<string,object>)section) { var row = item.Value as Dictionary<string,object>; if (row == null || !set.Contains(item.Key)) return false; object direction; if (row.TryGetValue("direction", out direction) && Convert.ToString(direction) == "rtl") newRtl.Add(item.Key); } }
       // All tables are swapped in together, only after every check has passed, so a rejected file
       // leaves the previous catalog in place.
       supported = locales.ToArray(); messages = loaded; aliases = newAliases; rtl = newRtl; catalogStamp = info.LastWriteTimeUtc; return true;
@@ -171,7 +171,7 @@ internal sealed class PresentationLocale
     // The system language is chosen before the saved preference, so the saved preference wins when
     // it matches a supported locale.
     this.root = root; LoadCatalog(); Language = system == null ? SystemLanguage() : (Match(system) ?? "en-US");
-    try { string settings = System.IO.Path.Combine(dataRoot ?? System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MonitorPC", "Data"), "display-preferences.json"); if (System.IO.File.Exists(settings) && new System.IO.FileInfo(settings).Length <= 32768) { var row = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(System.IO.File.ReadAllText(settings)); object saved; if (row.TryGetValue("language", out saved) && saved is string) SetLanguage((string)saved); } }
+    try { string settings = System.IO.Path.Combine(dataRoot ?? MonitorPaths.DataRoot, "display-preferences.json"); if (System.IO.File.Exists(settings) && new System.IO.FileInfo(settings).Length <= 32768) { var row = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(System.IO.File.ReadAllText(settings)); object saved; if (row.TryGetValue("language", out saved) && saved is string) SetLanguage((string)saved); } }
     catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { }
     catch (ArgumentException) { } catch (InvalidOperationException) { }
   }
