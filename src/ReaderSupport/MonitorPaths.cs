@@ -86,10 +86,9 @@ internal static class MonitorPaths {
         // Unlike standby, a handover exactly 30 seconds old is still accepted.
         if(Convert.ToInt32(h["previous_pid"])==parentId&&next!=parentId&&age>=0&&age<=30){
             ValidateOwner(CodeRoot,next.ToString(),DataRoot);var candidate=Process.GetProcessById(next);
-            DateTime candidateStarted=candidate.StartTime;
             // Comparing start times as UTC FILETIME detects a pid that was reused by a different
             // process after the handover was written.
-            long born=candidateStarted.ToUniversalTime().ToFileTimeUtc();
+            long born=candidate.StartTime.ToUniversalTime().ToFileTimeUtc();
             if(born!=Convert.ToInt64(h["next_born"])){candidate.Dispose();return false;}
             // The owner file is written and the old parent disposed only after the candidate has
             // passed every check, so a failed adoption leaves the current owner intact.
